@@ -114,7 +114,7 @@ namespace QuareVik
 
         // 파일 상태 확인 실패는 "없음" 과 구분해 Error 로 돌린다.
         // "없음" 으로 여기면 소유를 모르는 파일을 우리 것으로 여겨 지울 수 있다.
-        internal enum PState { Missing, Exists, Error }
+        internal enum PState { Missing, Exists, Error, Absent = Missing }
 
         // Error 를 Missing 로 접으면 호출 쪽이 "몰라서 그대로 둠" 과 "진짜 없음" 을 구분 못 한다.
         internal static PState Probe(string p, out string err)
@@ -504,9 +504,9 @@ namespace QuareVik
             // returns Unknown for the rest.
             try { key = RdCrypt.MachineKey(); } catch (Exception) { }
 
-            // The trailing backslash keeps sibling folders that share the prefix, such as
+            // The trailing separator keeps sibling folders that share the prefix, such as
             // "peers2", from passing the StartsWith check.
-            string root = Path.GetFullPath(PeerDir).TrimEnd('\\') + "\\";
+            string root = Path.GetFullPath(PeerDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             var keep = new List<Entry>();
             var errs = new HashSet<string>();
             foreach (Entry e in m.Items)

@@ -128,7 +128,7 @@ namespace QuareVik {
 
         // 화면에 안 들어가면 먼저 여백을 줄이고, 그래도 넘치면 스크롤을 건다.
         // 단추는 스크롤 밖에 붙인다 — 스크롤은 "화면에 안 들어갈 때"만 나타난다.
-        public static void EnableFit(Form f, FlowLayoutPanel body, Control[] pinned) {
+        public static void EnableFit(Form f, FlowLayoutPanel body, params Control[] pinned) {
             // Stage only moves forward, so each window is compacted at most once and switched to
             // scrolling at most once.
             int stage = 0;          // 0 = 맞는 중, 1 = 여백 줄임, 2 = 스크롤
