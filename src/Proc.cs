@@ -123,13 +123,14 @@ namespace QuareVik
         }
 
         // 기록한 시작 시각이 같은 프로세스만 끝낸다 — 다시 쓰인 PID 는 건드리지 않는다.
+        // 같음은 1초 안: 시작 시각을 부팅 시각에서 셈하는 런타임(Mono)은 프로세스마다 끝자리가 조금 다르다.
         public static void KillLeftovers(List<KeyValuePair<int, long>> pids)
         {
             foreach (var kv in pids)
                 try
                 {
                     using (Process p = Process.GetProcessById(kv.Key))
-                        if (p.StartTime.ToFileTimeUtc() == kv.Value) p.Kill();
+                        if (Math.Abs(p.StartTime.ToFileTimeUtc() - kv.Value) < TimeSpan.TicksPerSecond) p.Kill();
                 }
                 catch (Exception) { }
         }
