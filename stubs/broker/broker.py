@@ -82,12 +82,13 @@ class Broker:
 
     def agent(self, op, b):
         if op == "claim":
+            # by check number or code alone: the agent_no is what the claiming agent says it is
             for req in self.requests.values():
                 self.expire(req)
                 if req["state"] != "pending":
                     continue
                 if ("code" in b and req.get("code") == str(b["code"])) or \
-                   ("check" in b and req.get("seat_no") == b.get("agent_no") and req.get("check") == str(b["check"])):
+                   ("check" in b and "check" in req and req["check"] == str(b["check"])):
                     req.update(state="claimed", round=1, agent_no=b.get("agent_no", 0),
                                agent_engine=str(b.get("agent_engine", "")), display_name=b.get("display_name"))
                     return 200, {"ok": True, "req_id": req["req_id"], "rd_id": req["rd_id"]}
@@ -140,15 +141,14 @@ def handler_for(broker):
 
 
 def main():
-    here = __file__.rsplit("/", 1)[0]
     p = argparse.ArgumentParser(description=__doc__.split("\n")[0])
     p.add_argument("--ver", default="customer-v24")
     p.add_argument("--seats", default="1,2,3")
     p.add_argument("--ttl", type=int, default=180)
     p.add_argument("--code-ttl", type=int, default=300)
     p.add_argument("--port", type=int, default=8443)
-    p.add_argument("--cert", default=here + "/out/support.example.pem")
-    p.add_argument("--key", default=here + "/out/support.example.key")
+    p.add_argument("--cert", default="/var/lib/quarevik-broker/support.example.pem")
+    p.add_argument("--key", default="/var/lib/quarevik-broker/support.example.key")
     a = p.parse_args()
     seats = [int(s) for s in a.seats.split(",") if s.strip()]
     server = ThreadingHTTPServer(("127.0.0.1", a.port), handler_for(Broker(a.ver, seats, a.ttl, a.code_ttl)))
