@@ -117,7 +117,19 @@ sealed class Window : IDisposable
         Env.WaitFor(() => Form.IsHandleCreated || Closed, 10);
         return (T)Form.Invoke(f);
     }
-    public void Do(Action a) { On(() => { a(); return 0; }); }
+    // Runs a on the window's thread and returns once it is done or has opened a message box.
+    public void Do(Action a)
+    {
+        Env.WaitFor(() => Form.IsHandleCreated || Closed, 10);
+        IAsyncResult r = Form.BeginInvoke(a);
+        Env.WaitFor(() => r.IsCompleted || Box() != null, 30);
+    }
+
+    static Form Box()
+    {
+        try { return Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm"); }
+        catch (InvalidOperationException) { return null; }
+    }
 
     public object Field(string name)
     {
@@ -136,13 +148,12 @@ sealed class Window : IDisposable
         string text = null;
         Env.WaitFor(() =>
         {
-            Form box = null;
+            Form box;
             try
             {
                 // The box runs its own modal loop on the window's thread; any form there takes Invoke.
-                Form any = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm");
-                if (any == null) return false;
-                box = any;
+                box = Box();
+                if (box == null) return false;
                 box.Invoke((MethodInvoker)delegate
                 {
                     text = (string)box.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(box);
