@@ -80,6 +80,7 @@ public class StartTests
             Assert.True(w.WaitState("선택", 30));
             Assert.Equal("상담원 번호를 눌러 주세요", w.Text("idLabel"));
             Assert.Contains("9:5", w.Text("statusLabel"));
+            Assert.Equal("없음", Brand.FitMode);
             Assert.Single(Owned.AliveWithStart());
             string options = File.ReadAllText(Env.Config("RustDesk2.toml"));
             Assert.Contains("id-whitelist = '0'", options);
