@@ -28,6 +28,15 @@ public class SessionTests
         Assert.True(Broker.IsOk(b.Agent("claim", "agent_no", seat, "check", Check(w), "agent_engine", engine, "display_name", "김상담")));
     }
 
+    // Claims seat 1, allows and waits for ready; returns the customer's engine ID.
+    static string ClaimAndAllow(BrokerStandIn b, Window w)
+    {
+        Claim(b, w, 1);
+        Assert.True(w.WaitState("허용대기", 10));
+        Allow(w);
+        return (string)w.Field("shownId");
+    }
+
     static void Allow(Window w)
     {
         w.Click("primaryButton");
@@ -180,9 +189,7 @@ public class SessionTests
         using (var b = new BrokerStandIn())
         using (var w = Open())
         {
-            Claim(b, w, 1);
-            Assert.True(w.WaitState("허용대기", 10));
-            Allow(w);
+            ClaimAndAllow(b, w);
             b.Agent("reapprove", "req_id", w.Field("reqId"));
             Assert.True(w.WaitState("허용대기", 10));
             Assert.StartsWith("상태: 다시 허용이 필요합니다", w.Text("statusLabel"));
@@ -201,10 +208,7 @@ public class SessionTests
         {
             using (var w = Open())
             {
-                Claim(b, w, 1);
-                Assert.True(w.WaitState("허용대기", 10));
-                Allow(w);
-                string rd = (string)w.Field("shownId");
+                string rd = ClaimAndAllow(b, w);
                 Assert.StartsWith("accepted", Env.EngineCall("--connect " + rd + " --as " + AgentEngine));
                 Assert.True(w.WaitState("수락", 10));
                 Assert.Equal("원격지원 중", w.Text("idLabel"));
@@ -217,10 +221,7 @@ public class SessionTests
             var before = Env.Snapshot();
             using (var w = Open())
             {
-                Claim(b, w, 1);
-                Assert.True(w.WaitState("허용대기", 10));
-                Allow(w);
-                string rd = (string)w.Field("shownId");
+                string rd = ClaimAndAllow(b, w);
                 Env.EngineCall("--connect " + rd + " --as " + AgentEngine);
                 Assert.True(w.WaitState("수락", 10));
                 Assert.StartsWith("closed", Env.EngineCall("--disconnect " + rd));
