@@ -4,8 +4,8 @@ support.example certificate that stubs/setup makes. JSON in and out; every reply
 refusals an `error`. Each call is printed as one line: path, body, status, reply.
 
 Customer API (/v1/customer/...; every body carries `ver`): ping, request, code, status, ready,
-decline, close, event. Agent API (/v1/agent/..., called by stubs/agent): claim, reject, proof,
-reapprove, close.  Options: --ver (accepted customer version), --seats (agents on duty),
+decline, close, event. Agent API (/v1/agent/..., called by stubs/agent): claim, reject (a pending request only),
+proof, reapprove, close.  Options: --ver (accepted customer version), --seats (agents on duty),
 --ttl (request lifetime in seconds; a code lives --code-ttl)."""
 import argparse, json, secrets, ssl, sys, threading, time
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
@@ -81,7 +81,7 @@ class Broker:
         return 404, {"ok": False, "error": "unknown_call"}
 
     def agent(self, op, b):
-        if op == "claim":
+        if op == "claim" or (op == "reject" and "req_id" not in b):
             # by check number or code alone: the agent_no is what the claiming agent says it is
             for req in self.requests.values():
                 self.expire(req)
@@ -89,14 +89,22 @@ class Broker:
                     continue
                 if ("code" in b and req.get("code") == str(b["code"])) or \
                    ("check" in b and "check" in req and req["check"] == str(b["check"])):
-                    req.update(state="claimed", round=1, agent_no=b.get("agent_no", 0),
-                               agent_engine=str(b.get("agent_engine", "")), display_name=b.get("display_name"))
-                    return 200, {"ok": True, "req_id": req["req_id"], "rd_id": req["rd_id"]}
-            return 404, {"ok": False, "error": "no_pending_request"}
-        req = self.requests.get(b.get("req_id"))
+                    break
+            else:
+                return 404, {"ok": False, "error": "no_pending_request"}
+            if op == "claim":
+                req.update(state="claimed", round=1, agent_no=b.get("agent_no", 0),
+                           agent_engine=str(b.get("agent_engine", "")), display_name=b.get("display_name"))
+                return 200, {"ok": True, "req_id": req["req_id"], "rd_id": req["rd_id"]}
+        else:
+            req = self.requests.get(b.get("req_id"))
         if req is None:
             return 404, {"ok": False, "error": "no_request"}
         if op == "reject":
+            # an agent rejects instead of claiming: a pending request only
+            self.expire(req)
+            if req["state"] != "pending":
+                return 409, {"ok": False, "error": "not_pending"}
             req["state"] = "rejected"
         elif op == "proof":
             if req["state"] != "ready":
