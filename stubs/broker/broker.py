@@ -4,9 +4,9 @@ support.example certificate that stubs/setup makes. JSON in and out; every reply
 refusals an `error`. Each call is printed as one line: path, body, status, reply.
 
 Customer API (/v1/customer/...; every body carries `ver`): ping, request, code, status, ready,
-decline, close, event. Agent API (/v1/agent/..., called by stubs/agent): claim, reject (a pending request only),
-proof, reapprove, close.  Options: --ver (accepted customer version), --seats (agents on duty),
---ttl (request lifetime in seconds; a code lives --code-ttl)."""
+decline, close, event. Agent API (/v1/agent/..., called by stubs/agent): claim, reject (a pending
+request only), proof, reapprove, close.  Options: --ver (accepted customer version), --seats
+(agents on duty), --ttl (request lifetime in seconds; a code lives --code-ttl)."""
 import argparse, json, secrets, ssl, sys, threading, time
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 
