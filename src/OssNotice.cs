@@ -3,8 +3,8 @@
  * opens. The link opens the window on click, Enter or Space and passes itself along so focus can
  * return to it on close. Show keeps at most one window through the static open field and switches
  * its text box between the notice and the embedded licence text. It also copies the source
- * address. The static returning and ownerClosing flags link the link's focus handler to the
- * window's close handler.
+ * address. The static returning flag links the link's focus handler to the window's close
+ * handler.
  */
 using System;
 using System.Drawing;
@@ -100,15 +100,12 @@ namespace QuareVik {
                     if (!owner.IsDisposed && owner.ActiveControl == l) owner.ActiveControl = null;
                 });
             };
-            // 주인 창이 닫히는 중이면 안내 창이 닫혀도 그리로 돌아가지 않게 알려 둡니다.
-            if (owner != null) owner.FormClosing += delegate { ownerClosing = true; };
             return l;
         }
 
         // 이미 열려 있으면 그 창을 맨 앞으로 가져옵니다. 여러 개 뜨지 않게요.
         static Form open;
         static bool returning;        // 닫히며 연결로 돌려보낼 때는 Enter를 다시 막지 않음
-        static bool ownerClosing;     // 주인 창이 닫히는 중이면 돌아갈 곳이 없음
 
         /// <summary>
         /// Only the link's Enter handler uses this.
@@ -221,12 +218,12 @@ namespace QuareVik {
             f.Controls.Add(body);
             // 처음엔 내용 칸에 들어가 있게 하고 선택은 없앱니다.
             f.Shown += delegate { f.ActiveControl = box; box.SelectionStart = 0; box.SelectionLength = 0; };
-            f.FormClosed += delegate {
+            f.FormClosed += delegate (object s, FormClosedEventArgs e) {
                 // open is cleared only if it still points at this window, so a newer window isn't
                 // lost.
                 if (open == f) open = null;
-                // 주인 창도 함께 닫히는 중이면 돌아갈 곳이 없습니다.
-                if (!ownerClosing && owner != null && !owner.IsDisposed && owner.Visible && !owner.Disposing
+                // 주인 창이 닫히면서 이 창을 닫는 중이면 돌아갈 곳이 없습니다.
+                if (e.CloseReason != CloseReason.FormOwnerClosing && owner != null && !owner.IsDisposed && owner.Visible && !owner.Disposing
                     && backTo != null && !backTo.IsDisposed && backTo.Visible) {
                     // 안내를 열었던 곳으로 초점을 돌려줍니다.
                     returning = true;
