@@ -306,7 +306,7 @@ namespace QuareVik
         // 보호 장치는 KeepSeconds 동안 지워진 인증 피어 파일을 다시 만든다.
         public static void StartKeep()
         {
-            JoinKeeper();   // 앞 보호 장치를 먼저 멈춰 두 스레드가 판정값을 동시에 만지지 않게 함
+            if (!JoinKeeper()) return;   // 앞 보호 장치를 먼저 멈춰 두 스레드가 판정값을 동시에 만지지 않게 함(안 멈추면 새로 띄우지 않음)
             stopKeep = false;
             // The deadline is fixed when the keeper starts. With KeepSeconds 20 and a 150 ms
             // sleep, the loop makes about 133 passes.
