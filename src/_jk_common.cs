@@ -318,12 +318,16 @@ namespace QuareVik {
 
         public static Button StopButton(string text, Font font) {
             // Builds on the secondary style and then recolors the text and border in red with a
-            // border at least 2 pixels wide.
+            // border at least 2 pixels wide, again after BigButton restyles it on EnabledChanged.
             Button b = BigButton(text, false, font);
-            b.ForeColor = Danger;
-            b.FlatAppearance.BorderColor = Danger;
-            b.FlatAppearance.BorderSize = Math.Max(2, S(2));
-            b.FlatAppearance.MouseOverBackColor = Color.FromArgb(0xFD, 0xED, 0xEB);
+            EventHandler red = delegate(object s, EventArgs e) {
+                b.ForeColor = Danger;
+                b.FlatAppearance.BorderColor = Danger;
+                b.FlatAppearance.BorderSize = Math.Max(2, S(2));
+                b.FlatAppearance.MouseOverBackColor = Color.FromArgb(0xFD, 0xED, 0xEB);
+            };
+            red(b, EventArgs.Empty);
+            b.EnabledChanged += red;
             return b;
         }
 
