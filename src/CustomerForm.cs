@@ -869,7 +869,7 @@ namespace QuareVik
             bool killed = Owned.KillAndConfirm();
             string restoreErr = null;
             if (killed) restoreErr = RdConfig.Restore(); else RdConfig.UpdatePids(Owned.AliveWithStart());
-            if (reqId != null) { string rq = reqId, pt = pollToken; Broker.Post("/v1/customer/close", Broker.Body("req_id", rq, "poll_token", pt, "reason", CloseCode(reason))); }
+            if (reqId != null) Broker.Post("/v1/customer/close", Broker.Body("req_id", reqId, "poll_token", pollToken, "reason", CloseCode(reason)));
             if (!killed || restoreErr != null)
             {
                 if (shuttingDown)
@@ -931,7 +931,7 @@ namespace QuareVik
             // single-instance lock, this one exits before any form or engine is created.
             if (!Startup.AcquireSingleInstance())
             { MessageBox.Show("BRANORIX 원격지원 프로그램(고객용 또는 상담원용)이 이미 실행 중입니다.", "BRANORIX 원격지원", MessageBoxButtons.OK, MessageBoxIcon.Information); return; }
-            Broker.Ver = "customer-v24";
+            Broker.Ver = Broker.CustomerVer;
             SessionLog.Tag = "v32";
             Application.Run(new CustomerForm());
         }

@@ -51,7 +51,7 @@ namespace QuareVik {
                         // 원본 줄바꿈(LF)을 Windows 줄바꿈(CRLF)으로 맞춥니다.
                         return r.ReadToEnd().Replace("\r\n", "\n").Replace("\n", "\r\n");
                 }
-            } catch (System.Exception) { return null; }
+            } catch (Exception) { return null; }
         }
 
         /// <summary>
@@ -160,7 +160,7 @@ namespace QuareVik {
             box.ForeColor = Brand.Ink;
             box.BorderStyle = BorderStyle.FixedSingle;
             box.Font = Brand.F(9.5f);
-            box.Size = new System.Drawing.Size(Brand.ContentWidth, Brand.S(300));
+            box.Size = new Size(Brand.ContentWidth, Brand.S(300));
             box.TabStop = true;
             box.AcceptsTab = false;        // Tab은 탭 문자가 아니라 이동
             box.AccessibleName = "오픈소스 안내 내용";

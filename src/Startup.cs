@@ -15,8 +15,6 @@ namespace QuareVik
         // 프로세스가 끝날 때 닫아야 하는 잠금은 모듈 밖으로 노출하지 않는다.
         private static Mutex mutex;
 
-        private static Func<bool> check;
-
         public static bool AcquireSingleInstance()
         {
             // Local\ 이름이라 같은 로그인 세션 안에서만 한 번 실행되고, 다른 로그인 세션의 실행은 막지 않는다.
@@ -52,11 +50,10 @@ namespace QuareVik
             {
                 Owned.KillLeftovers(RdConfig.LeftoverPids());
                 // 남은 프로세스가 끝나도록 잠깐 기다렸다가 되돌린다.
-                System.Threading.Thread.Sleep(500);
+                Thread.Sleep(500);
             }
             // Counted after leftovers are ended, so only engines still running block the restore.
-            int engines = Proc.CountAnyEngine();
-            if (engines > 0)
+            if (Proc.CountAnyEngine() > 0)
                 return "이미 실행 중인 RustDesk가 있습니다.\n기존 RustDesk를 직접 종료한 뒤 다시 실행해 주세요.\n(이 프로그램은 기존 RustDesk를 종료하지 않습니다.)";
             if (ms == RdConfig.MState.Present)
             {
@@ -66,7 +63,7 @@ namespace QuareVik
             }
 
             // 이전 실행이 남긴 인증 피어 파일을 정리한다. 엔진이 하나도 없을 때만 지운다.
-            PeerAuth.CloseAndCleanup("시작", new Func<bool>(delegate { return Proc.CountAnyEngine() == 0; }));
+            PeerAuth.CloseAndCleanup("시작", delegate { return Proc.CountAnyEngine() == 0; });
             return null;
         }
     }

@@ -66,7 +66,6 @@ namespace QuareVik {
         /// </summary>
         public static int S(int px) { return (int)Math.Round(px * Scale); }
         public static Font F(float pt, FontStyle style) {
-            float s = Scale;
             return new Font(FontName, pt * fontScale, style);
         }
         public static Font F(float pt) { return F(pt, FontStyle.Regular); }
@@ -386,7 +385,6 @@ namespace QuareVik {
         /// </summary>
         const int Limit = 8192;
         public static string Ver;
-        const SecurityProtocolType Tls13 = (SecurityProtocolType)12288;
 
         static Uri CheckOrigin(string text) {
             Uri u;
@@ -402,7 +400,7 @@ namespace QuareVik {
         static Broker() {
             origin = CheckOrigin("https://support.example:8443/");
             // If the runtime rejects the combined protocol value, only TLS 1.2 is set.
-            try { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | Tls13; }
+            try { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13; }
             catch (NotSupportedException) { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12; }
         }
 
@@ -449,7 +447,7 @@ namespace QuareVik {
                 try { r = (HttpWebResponse)q.GetResponse(); }
                 catch (WebException ex) { r = ex.Response as HttpWebResponse;   // 오류 응답의 본문도 읽는다
                     if (r == null) return null; }
-                using (HttpWebResponse resp = r) {
+                using (r) {
                     int status = (int)r.StatusCode;
                     // Below 200 and 300 to 399 give null, while 2xx and 400 and up go on, so a
                     // JSON reply with 409 comes back with _status 409.
@@ -462,7 +460,7 @@ namespace QuareVik {
                         while ((n = rs.Read(buf, 0, buf.Length)) > 0) {
                             // Reading stops with null as soon as the body would pass 8192 bytes,
                             // before the whole reply is buffered.
-                            if (ms.Length + n > 8192) return null;
+                            if (ms.Length + n > Limit) return null;
                             ms.Write(buf, 0, n);
                         }
                         string text = Encoding.UTF8.GetString(ms.ToArray());
