@@ -488,7 +488,7 @@ namespace QuareVik
             // A reply without a state is treated as closed, and an unparsable round leaves
             // srvRound at 0.
             string st = Broker.S(r, "state") ?? "closed";
-            int e2; if (int.TryParse(Broker.S(r, "expires_in"), out e2)) expiresIn = e2;
+            int expires; if (int.TryParse(Broker.S(r, "expires_in"), out expires)) expiresIn = expires;
             // 상담원이 2회차(고객 re-approve)를 요청했는데 1회차 연결 정보를 받지 못해 큐가 reset된 경우: 설정되돌림→엔진 재시작→고객 허용 다시.
             int srvRound; int.TryParse(Broker.S(r, "round"), out srvRound);
             // Once claimed, a server round that differs from the local one in any live state ends

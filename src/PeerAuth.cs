@@ -159,13 +159,13 @@ namespace QuareVik
             // deletes.
             foreach (string raw in File.ReadAllLines(ListFile))
             {
-                string L = raw.Trim(); if (L.Length == 0) continue;
-                if (L.StartsWith("salt=")) { m.Salt = L.Substring(5); continue; }
-                if (L.StartsWith("ver=")) continue;
-                string[] f = L.Split('|');
+                string line = raw.Trim(); if (line.Length == 0) continue;
+                if (line.StartsWith("salt=")) { m.Salt = line.Substring(5); continue; }
+                if (line.StartsWith("ver=")) continue;
+                string[] f = line.Split('|');
                 if (f.Length == 4) m.Items.Add(new Entry { State = f[0], Path = f[1], Id = f[2], Verifier = f[3] });
                 // 이전 형식: 경로만, 소유 증명 없음 → 지우지 않음
-                else m.Items.Add(new Entry { State = "legacy", Path = L, Id = "-", Verifier = "-" });
+                else m.Items.Add(new Entry { State = "legacy", Path = line, Id = "-", Verifier = "-" });
             }
             return m;
         }
@@ -256,10 +256,10 @@ namespace QuareVik
             byte[] salt = new byte[16];
             using (var rng = RandomNumberGenerator.Create()) rng.GetBytes(salt);
             Marker m = new Marker { Salt = Hex(salt) };
-            string ver = Verifier(m.Salt, h1);
+            string verifier = Verifier(m.Salt, h1);
             // Entries start as "intent" with Id "-", so until the second marker write they can
             // only be proven ours through the verifier.
-            foreach (string p in names) m.Items.Add(new Entry { State = "intent", Path = p, Id = "-", Verifier = ver });
+            foreach (string p in names) m.Items.Add(new Entry { State = "intent", Path = p, Id = "-", Verifier = verifier });
             // 파일을 만들기 전에 먼저 적어 둔다.
             // 쓰는 도중 프로세스가 죽어도 나중의 정리가 이 파일을 찾아 지우도록.
             WriteMarker(m);
@@ -478,27 +478,27 @@ namespace QuareVik
         {
             lock (gate)   // 정리 도중 보호 장치가 파일을 다시 만들지 않도록 잠근다.
             {
-            var R = new Result();
+            var result = new Result();
             // 본 표식이 없으면 남은 임시 표식만 지운다.
             string tmp = ListFile + ".tmp"; string probeErr;
             // A probe error returns before any deletion and leaves the marker for the next run.
             PState ls = Probe(ListFile, out probeErr);
             // 본 목록을 읽지 못했다면 정리를 끝낸 것이 아니다. 다음 정리를 위해 표식을 남긴다.
-            if (ls == PState.Error) { R.Failed++; R.Errors = "표식 확인 " + probeErr; return R; }
+            if (ls == PState.Error) { result.Failed++; result.Errors = "표식 확인 " + probeErr; return result; }
             if (ls == PState.Missing)
             {
                 PState ts = Probe(tmp, out probeErr);
-                if (ts == PState.Error) { R.Failed++; R.Errors = "임시 표식 확인 " + probeErr; return R; }
+                if (ts == PState.Error) { result.Failed++; result.Errors = "임시 표식 확인 " + probeErr; return result; }
                 // With no live marker, a leftover temp file holds nothing actionable, so it is
                 // deleted and its absence confirmed.
-                if (ts == PState.Exists) { try { File.Delete(tmp); if (Probe(tmp, out probeErr) != PState.Missing) throw new IOException("삭제 뒤 확인 실패"); } catch (Exception ex) { R.Failed++; R.Errors = "임시 표식 " + ex.GetType().Name; return R; } }
+                if (ts == PState.Exists) { try { File.Delete(tmp); if (Probe(tmp, out probeErr) != PState.Missing) throw new IOException("삭제 뒤 확인 실패"); } catch (Exception ex) { result.Failed++; result.Errors = "임시 표식 " + ex.GetType().Name; return result; } }
                 paths = null;
-                return R;
+                return result;
             }
             Marker m;
             try { m = ReadMarker(); }
-            catch (Exception ex) { R.Failed++; R.Errors = "표식 읽기 " + ex.GetType().Name; return R; }
-            if (m == null) { R.Failed++; R.Errors = "표식 읽기 중 사라짐"; return R; }
+            catch (Exception ex) { result.Failed++; result.Errors = "표식 읽기 " + ex.GetType().Name; return result; }
+            if (m == null) { result.Failed++; result.Errors = "표식 읽기 중 사라짐"; return result; }
             byte[] key = null;
             // If the key cannot be read, only entries matching by file ID can be deleted; Judge
             // returns Unknown for the rest.
@@ -511,41 +511,41 @@ namespace QuareVik
             var errs = new HashSet<string>();
             foreach (Entry e in m.Items)
             {
-                R.Listed++;
+                result.Listed++;
                 string full;
                 try { full = Path.GetFullPath(e.Path); }
-                catch (Exception) { R.Skipped++; continue; }
+                catch (Exception) { result.Skipped++; continue; }
                 // Entries outside the peer folder or with other names are skipped and are not
                 // added to keep, so the rewrite below drops them from the marker.
                 if (!full.StartsWith(root, StringComparison.OrdinalIgnoreCase) || !Regex.IsMatch(Path.GetFileName(full), @"^([0-9]{9,10}|base64_[A-Za-z0-9+/]+)\.toml$"))
-                { R.Skipped++; continue; }
+                { result.Skipped++; continue; }
                 e.Path = full;
                 // Legacy entries are never deleted; LegacyCheck can only report Missing or
                 // Unknown.
-                Own o = e.State == "legacy" ? LegacyCheck(e, errs) : CheckAndDelete(e, m.Salt, key, errs, R);
-                if (o == Own.Missing) R.Missing++;
-                else if (o == Own.NotOurs) R.NotOurs++;
-                else if (o == Own.Unknown) { R.Unknown++; keep.Add(e); }
-                else if (o == Own.Deleted) R.Deleted++;
-                else { R.Failed++; keep.Add(e); }
+                Own o = e.State == "legacy" ? LegacyCheck(e, errs) : CheckAndDelete(e, m.Salt, key, errs, result);
+                if (o == Own.Missing) result.Missing++;
+                else if (o == Own.NotOurs) result.NotOurs++;
+                else if (o == Own.Unknown) { result.Unknown++; keep.Add(e); }
+                else if (o == Own.Deleted) result.Deleted++;
+                else { result.Failed++; keep.Add(e); }
             }
             if (key != null) Array.Clear(key, 0, key.Length);
 
             // 남은 항목만 표식에 다시 쓴다(남은 것이 없으면 표식을 지운다).
             try { m.Items = keep; WriteMarker(m); if (keep.Count == 0) paths = null; }
-            catch (Exception ex) { R.Failed++; errs.Add("표식 갱신 " + ex.GetType().Name); }
-            R.Errors = string.Join(",", new List<string>(errs).ToArray());
-            return R;
+            catch (Exception ex) { result.Failed++; errs.Add("표식 갱신 " + ex.GetType().Name); }
+            result.Errors = string.Join(",", new List<string>(errs).ToArray());
+            return result;
             }
         }
 
         // 이전 형식 표식: 소유를 알 방법이 없으므로 확인만 한다. 그대로 지우면 안 된다.
         private static Own LegacyCheck(Entry e, HashSet<string> errs)
         {
-            string _e2;
-            PState pr = Probe(e.Path, out _e2);
+            string err;
+            PState pr = Probe(e.Path, out err);
             if (pr == PState.Missing) return Own.Missing;
-            if (pr == PState.Error) { errs.Add("접근 " + _e2); return Own.Unknown; }
+            if (pr == PState.Error) { errs.Add("접근 " + err); return Own.Unknown; }
             // An existing legacy file always stays Unknown, keeping its entry and Pending true.
             return Own.Unknown;
         }
@@ -560,15 +560,15 @@ namespace QuareVik
             bool stopped = StopKeep();
             // 재작성 보호 장치가 살아 있는 동안 파일을 지우면 정리가 지운 파일을 보호 장치가 다시 만든다.
             bool closed = stopped && engineStop != null && engineStop();
-            Result R = !stopped || !closed
+            Result result = !stopped || !closed
                 ? new Result { Deferred = true, DeferReason = !stopped ? "재작성 정지를 확인하지 못함" : "엔진 종료를 확인하지 못함" }
                 : (Pending ? Cleanup() : new Result());
 
             // Logs whenever something was deferred, listed or left unclean; a quiet run with no
             // marker writes nothing.
-            if (R.Deferred || R.Listed > 0 || !R.Clean)
-                SessionLog.Write("인증 피어 파일 정리(" + why + "): " + R + (R.Clean ? "" : " → 표식 보존, 다음 정리에서 다시 시도, 그동안 새 상담 막음"));
-            return R;
+            if (result.Deferred || result.Listed > 0 || !result.Clean)
+                SessionLog.Write("인증 피어 파일 정리(" + why + "): " + result + (result.Clean ? "" : " → 표식 보존, 다음 정리에서 다시 시도, 그동안 새 상담 막음"));
+            return result;
         }
     }
 }

@@ -22,7 +22,7 @@ namespace QuareVik
         }
 
         // 설정 파일 존재 여부 판별 — 접근 실패는 예외(파일 없음과 혼동 금지, PeerAuth.Probe)
-        static PeerAuth.PState P(string path, string what)
+        static PeerAuth.PState ProbeOrThrow(string path, string what)
         {
             string err;
             var s = PeerAuth.Probe(path, out err);
@@ -34,8 +34,8 @@ namespace QuareVik
         // 참인 없음(Absent)만 성공으로 인정한 삭제 검증
         static void DeleteVerified(string path, string what)
         {
-            if (P(path, what) == PeerAuth.PState.Exists) File.Delete(path);
-            if (P(path, what) != PeerAuth.PState.Absent)
+            if (ProbeOrThrow(path, what) == PeerAuth.PState.Exists) File.Delete(path);
+            if (ProbeOrThrow(path, what) != PeerAuth.PState.Absent)
                 throw new StateException(what + " 삭제 확인 실패");
         }
 
@@ -83,7 +83,7 @@ namespace QuareVik
         // 이전 실행이 남긴 표식 읽기 — 손상이면 예외(정리·백업 보존)
         static Marker ReadMarker()
         {
-            if (P(MarkerFile, "표식") == PeerAuth.PState.Absent) return null;
+            if (ProbeOrThrow(MarkerFile, "표식") == PeerAuth.PState.Absent) return null;
             string[] lines;
             try { lines = File.ReadAllLines(MarkerFile); }
             catch (Exception ex) { throw new StateException("설정 표식 읽기 실패(" + ex.GetType().Name + ")"); }
@@ -121,7 +121,7 @@ namespace QuareVik
                 // 구 표식(ver 없음): idbackup 줄이 없거나 올바르지 않으면 실제 백업 파일 존재로 판정한다
                 kv.TryGetValue("idbackup", out m.IdBackup);
                 if (m.IdBackup != "-" && m.IdBackup != "0" && m.IdBackup != "1")
-                    m.IdBackup = (P(IdBackupFile, "백업") == PeerAuth.PState.Exists) ? "1" : "-";
+                    m.IdBackup = (ProbeOrThrow(IdBackupFile, "백업") == PeerAuth.PState.Exists) ? "1" : "-";
             }
             if (kv.TryGetValue("pids", out v))
                 foreach (var p in v.Split(','))
@@ -156,8 +156,8 @@ namespace QuareVik
             // jk-remote-active는 복구의 단일 진실 — 이 파일만은 유실/부분 쓰기 금지
             // 임시본 쓰기→내용까지 내려간(Flush true) 뒤 원자적 단일 명령으로 교체 — 표식 유실 창 없음
             var data = new UTF8Encoding(false).GetBytes(sb.ToString());
-            var prev = P(MarkerFile, "표식"); // 조회 실패는 "없음"으로 뭉개지 않는다
-            P(MarkerTemp, "표식 임시"); // 임시본 자리 접근 확인(실패면 예외)
+            var prev = ProbeOrThrow(MarkerFile, "표식"); // 조회 실패는 "없음"으로 뭉개지 않는다
+            ProbeOrThrow(MarkerTemp, "표식 임시"); // 임시본 자리 접근 확인(실패면 예외)
             try
             {
                 using (var fs = new FileStream(MarkerTemp, FileMode.Create, FileAccess.Write, FileShare.None))
@@ -179,8 +179,8 @@ namespace QuareVik
         // 세션 시작 때 — 설정이 우리 것인지 확인, 아니면 예외(세션 설정이 원본을 덮지 않게)
         public static void CheckSessionMarker()
         {
-            P(MarkerTemp, "표식 임시"); // 임시 표식 접근 확인
-            if (P(MarkerFile, "표식") != PeerAuth.PState.Exists)
+            ProbeOrThrow(MarkerTemp, "표식 임시"); // 임시 표식 접근 확인
+            if (ProbeOrThrow(MarkerFile, "표식") != PeerAuth.PState.Exists)
                 throw new StateException("설정 표식 없음");
             var m = ReadMarker();
             if (m == null)
@@ -205,7 +205,7 @@ namespace QuareVik
         // 옆으로 비켜둔다: 삭제 대신 이름 변경만(최후 복구 경로 보존)
         static void SetAsideStale(string backup, string what)
         {
-            if (P(backup, what) == PeerAuth.PState.Exists)
+            if (ProbeOrThrow(backup, what) == PeerAuth.PState.Exists)
                 File.Move(backup, backup + "-" + DateTime.Now.ToString("yyyyMMddHHmmss"));
         }
 
@@ -235,7 +235,7 @@ namespace QuareVik
                 step = "RustDesk2.toml 백업";
                 var m = new Marker();
                 m.IdBackup = "-"; // ID 파일은 세션 전까지 손대지 않음 — 종료 시 RustDesk.toml 복구를 막는 기록
-                var active = P(OptionsFile, "RustDesk2.toml");
+                var active = ProbeOrThrow(OptionsFile, "RustDesk2.toml");
                 if (active == PeerAuth.PState.Exists)
                 {
                     m.Backup = "1";
@@ -275,7 +275,7 @@ namespace QuareVik
                 var m = ReadMarker();
                 if (m == null) throw new InvalidOperationException("설정 표식이 없습니다(Apply 먼저 호출).");
                 SetAsideStale(IdBackupFile, "RustDesk.toml 백업");
-                bool had = P(IdFile, "RustDesk.toml") == PeerAuth.PState.Exists;
+                bool had = ProbeOrThrow(IdFile, "RustDesk.toml") == PeerAuth.PState.Exists;
                 m.IdBackup = had ? "1" : "0";
                 step = "RustDesk.toml 확인";
                 if (had) m.IdHash = Engine.Sha256OfFile(IdFile);
@@ -363,11 +363,11 @@ namespace QuareVik
         public static string Restore()
         {
             string step = "설정 표식 확인";
-            bool datap = false; // 표식 본체 확인 여부 — 실패 꼬리말 분기
+            bool markerFound = false; // 표식 본체 확인 여부 — 실패 꼬리말 분기
             try
             {
-                var ps = P(MarkerFile, "표식");
-                var pt = P(MarkerTemp, "표식 임시");
+                var ps = ProbeOrThrow(MarkerFile, "표식");
+                var pt = ProbeOrThrow(MarkerTemp, "표식 임시");
                 if (ps == PeerAuth.PState.Absent)
                 {
                     // 본체 없이 임시본만 떠다님 = 이전 실행의 쓰기가 교체 직전에 끊긴 것. 정리하고 조용히 종료(본체 없음
@@ -378,7 +378,7 @@ namespace QuareVik
                     SessionLog.Write("설정 임시 표식만 남아 정리함(본체 없음, 설정 파일 변경 없음)");
                     return null;
                 }
-                datap = true;
+                markerFound = true;
                 step = "설정 표식 읽기";
                 var m = ReadMarker();
                 if (m == null) throw new StateException("설정 표식이 확인 중에 사라짐");
@@ -395,7 +395,7 @@ namespace QuareVik
             catch (Exception ex)
             {
                 var msg = Describe(step, ex);
-                SessionLog.Write("설정 복구 실패: " + msg + (datap ? " (표식·남은 백업 보존, 접근 회복 뒤 다시 복구)" : " (표식 상태 미확인, 복구·새 설정 쓰기 안 함)"));
+                SessionLog.Write("설정 복구 실패: " + msg + (markerFound ? " (표식·남은 백업 보존, 접근 회복 뒤 다시 복구)" : " (표식 상태 미확인, 복구·새 설정 쓰기 안 함)"));
                 return msg;
             }
         }
@@ -405,11 +405,11 @@ namespace QuareVik
         {
             if (flag == "1")
             {
-                if (P(backup, name + " 백업") == PeerAuth.PState.Exists)
+                if (ProbeOrThrow(backup, name + " 백업") == PeerAuth.PState.Exists)
                 {
                     if (IsSha(hash) && Engine.Sha256OfFile(backup) != hash) // 무결성: 기록한 해시와 다르면 예외 — 표식/백업 보존, 다음 실행 재시도
                         throw new StateException(name + " 백업이 원본 기록과 다릅니다(원본 확인 실패).");
-                    P(file, name); // 덮을 제자리 경로 접근 확인
+                    ProbeOrThrow(file, name); // 덮을 제자리 경로 접근 확인
                     File.Copy(backup, file, true);
                     if (IsSha(hash) && Engine.Sha256OfFile(file) != hash) // 복원 검증: 결과가 기록한 원본과 다르면 예외
                         throw new StateException(name + " 복구 결과가 원본과 다릅니다.");
@@ -417,7 +417,7 @@ namespace QuareVik
                 }
                 else
                 {
-                    var current = P(file, name);
+                    var current = ProbeOrThrow(file, name);
                     if (!IsSha(hash) || current != PeerAuth.PState.Exists || Engine.Sha256OfFile(file) != hash)
                     {
                         // 확정 원본이 디스크에도 없음 — 표식·백업 보존, 다음 실행에서 다시 시도
@@ -446,7 +446,7 @@ namespace QuareVik
                 // 표식 없이 설정을 쓰면 종료 때 원본으로 되돌릴 근거가 없다
                 CheckSessionMarker();
                 step = "RustDesk.toml 읽기";
-                if (P(IdFile, "RustDesk.toml") != PeerAuth.PState.Exists) throw new StateException("RustDesk.toml 없음");
+                if (ProbeOrThrow(IdFile, "RustDesk.toml") != PeerAuth.PState.Exists) throw new StateException("RustDesk.toml 없음");
                 var idlines = File.ReadAllLines(IdFile);
                 step = "RustDesk2.toml 쓰기";
                 var sb = new StringBuilder("[options]\n");
@@ -483,7 +483,7 @@ namespace QuareVik
             {
                 CheckSessionMarker(); // 표식 없는 상태의 폐기 쓰기로 원본 설정을 구멍 내지 않는다
                 step = "RustDesk.toml 읽기";
-                if (P(IdFile, "RustDesk.toml") != PeerAuth.PState.Exists) throw new StateException("RustDesk.toml 없음");
+                if (ProbeOrThrow(IdFile, "RustDesk.toml") != PeerAuth.PState.Exists) throw new StateException("RustDesk.toml 없음");
                 var idlines = File.ReadAllLines(IdFile);
                 step = "RustDesk2.toml 쓰기";
                 var sb = new StringBuilder("[options]\n");
