@@ -547,7 +547,7 @@ namespace QuareVik
             // approval screen.
             claimed = true; claimedAgent = ano; claimedName = Broker.S(r, "display_name");
             SessionLog.Write("고객용 서버 확인: " + ano + "번 상담원 수락(" + (mode == "code" ? "6자리 코드" : "번호 버튼") + "), 요청 " + reqId);
-            return true;          // -> RUN 단계에서 고객 허용 필요
+            return true;          // 이제 고객의 허용을 기다린다
         }
 
         /// <summary>

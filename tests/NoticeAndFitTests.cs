@@ -1,4 +1,4 @@
-// J14 and J15: the open-source notice from the customer window, and the fit to a small screen.
+// The open-source notice from the customer window, and the fit to a small screen.
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -19,7 +19,7 @@ public class NoticeAndFitTests
     static Form[] Notices() { return Application.OpenForms.Cast<Form>().Where(f => f.Text.StartsWith("오픈소스 안내")).ToArray(); }
 
     [Fact]
-    public void J14_TheNoticeOpensOnceTogglesTheLicenceCopiesAndReturnsFocus()
+    public void TheNoticeOpensOnceTogglesTheLicenceCopiesAndReturnsFocus()
     {
         Env.Fresh(null, null);
         using (new BrokerStandIn())
@@ -54,7 +54,7 @@ public class NoticeAndFitTests
     }
 
     [Fact]
-    public void J15_OnASmallScreenTheWindowIsCompactedThenScrollsInsideIt()
+    public void OnASmallScreenTheWindowIsCompactedThenScrollsInsideIt()
     {
         Env.Fresh(null, null);
         string log = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "QuareVik", "logs", "session-" + DateTime.Now.ToString("yyyyMMdd") + ".log");

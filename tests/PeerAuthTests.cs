@@ -1,4 +1,4 @@
-// J16: peer password files that the agent program writes, keeps and cleans up.
+// Peer password files that the agent program writes, keeps and cleans up.
 using System;
 using System.IO;
 using System.Linq;
@@ -9,7 +9,7 @@ using Xunit;
 public class PeerAuthTests
 {
     [Fact]
-    public void J16_WriteKeepAndCleanUpOnlyOurFiles()
+    public void WriteKeepAndCleanUpOnlyOurFiles()
     {
         string dir = Path.Combine(Path.GetTempPath(), "qv-peer-" + Guid.NewGuid().ToString("N"));
         PeerAuth.TestCfg = dir;

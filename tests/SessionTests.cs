@@ -1,4 +1,4 @@
-// J5-J13: a session through the window's buttons and timer, the broker and engine stand-ins.
+// A session through the window's buttons and timer, the broker and engine stand-ins.
 using System;
 using System.IO;
 using System.Linq;
@@ -52,7 +52,7 @@ public class SessionTests
     }
 
     [Fact]
-    public void J5_ASeatRequestShowsTheCheckNumberOrItsError()
+    public void ASeatRequestShowsTheCheckNumberOrItsError()
     {
         using (var b = new BrokerStandIn())
         using (var w = Open())
@@ -75,7 +75,7 @@ public class SessionTests
     }
 
     [Fact]
-    public void J6_ACodeRequestShowsTheCodeAndCopiesIt()
+    public void ACodeRequestShowsTheCodeAndCopiesIt()
     {
         using (new BrokerStandIn())
         using (var w = Open())
@@ -93,7 +93,7 @@ public class SessionTests
     }
 
     [Fact]
-    public void J7_CancelGoesBackToTheChoiceAndClosesTheRequest()
+    public void CancelGoesBackToTheChoiceAndClosesTheRequest()
     {
         using (var b = new BrokerStandIn())
         using (var w = Open())
@@ -107,7 +107,7 @@ public class SessionTests
     }
 
     [Fact]
-    public void J8_PollOutcomesMoveTheScreenOrEndTheSession()
+    public void PollOutcomesMoveTheScreenOrEndTheSession()
     {
         using (var b = new BrokerStandIn("--code-ttl 3"))
         {
@@ -146,7 +146,7 @@ public class SessionTests
     }
 
     [Fact]
-    public void J9_AllowWritesTheSessionSettingsRestartsAndReportsReady()
+    public void AllowWritesTheSessionSettingsRestartsAndReportsReady()
     {
         using (var b = new BrokerStandIn())
         using (var w = Open())
@@ -170,7 +170,7 @@ public class SessionTests
     }
 
     [Fact]
-    public void J10_DeclineClosesTheRequestAndEnds()
+    public void DeclineClosesTheRequestAndEnds()
     {
         using (var b = new BrokerStandIn())
         using (var w = Open())
@@ -184,7 +184,7 @@ public class SessionTests
     }
 
     [Fact]
-    public void J11_ReapprovalRevokesAndAsksAgain()
+    public void ReapprovalRevokesAndAsksAgain()
     {
         using (var b = new BrokerStandIn())
         using (var w = Open())
@@ -202,7 +202,7 @@ public class SessionTests
     }
 
     [Fact]
-    public void J12_OnlyOneAllowedConnectionAfterReady()
+    public void OnlyOneAllowedConnectionAfterReady()
     {
         using (var b = new BrokerStandIn())
         {
@@ -243,7 +243,7 @@ public class SessionTests
     [InlineData("stop", "customer_stop")]
     [InlineData("close", "window_closed")]
     [InlineData("shutdown", "window_closed")]
-    public void J13_EveryEndUndoesTheChanges(string how, string reason)
+    public void EveryEndUndoesTheChanges(string how, string reason)
     {
         using (var b = new BrokerStandIn())
         {

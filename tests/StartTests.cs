@@ -1,4 +1,4 @@
-// J1-J4: single instance, start checks, broker check at load, preparing the engine.
+// Single instance, start checks, broker check at load, preparing the engine.
 using System;
 using System.IO;
 using System.Linq;
@@ -11,14 +11,14 @@ public class StartTests
     const string Options = "[options]\ncustom-rendezvous-server = 'mine.example'\n", Id = "id = '987654321'\nenc_id = 'x'\n";
 
     [Fact]
-    public void J1_ASecondCopyDoesNotGetTheInstanceLock()
+    public void ASecondCopyDoesNotGetTheInstanceLock()
     {
         Assert.True(Startup.AcquireSingleInstance());
         Assert.False(Startup.AcquireSingleInstance());
     }
 
     [Fact]
-    public void J2_StartChecksRefuseOrRecoverAnEarlierRun()
+    public void StartChecksRefuseOrRecoverAnEarlierRun()
     {
         Env.Fresh(Options, Id);
         var original = Env.Snapshot();
@@ -55,7 +55,7 @@ public class StartTests
     [Theory]
     [InlineData("--ver customer-v25", "이전 버전")]
     [InlineData(null, "안전하게 연결할 수 없어")]
-    public void J3_ABrokerRefusalClosesTheWindowAndChangesNothing(string brokerArgs, string message)
+    public void ABrokerRefusalClosesTheWindowAndChangesNothing(string brokerArgs, string message)
     {
         Env.Fresh(Options, Id);
         var before = Env.Snapshot();
@@ -70,7 +70,7 @@ public class StartTests
     }
 
     [Fact]
-    public void J4_TheEngineRunsLockedDownUntilTheWindowCloses()
+    public void TheEngineRunsLockedDownUntilTheWindowCloses()
     {
         Env.Fresh(Options, Id);
         var before = Env.Snapshot();
